@@ -70,7 +70,7 @@ public sealed class BattleRewards
             }
             for (var job = 0; job < 20 && JpMultiplier > 1; job++)
             {
-                if (!GameData.IsJobAvailable(job, unit.Data[0])) continue;
+                if (!GameData.IsJobAvailable(job, unit.Gender)) continue;
                 var jp = unit.Read(0xF0 + job * 2, 2); var mp = unit.Read(0x11E + job * 2, 2);
                 var oldJp = previous.Read(0xF0 + job * 2, 2); var oldMp = previous.Read(0x11E + job * 2, 2);
                 if (jp != oldJp || mp != oldMp) Trace.Add($"slot {unit.Slot}: job {job} JP {oldJp}->{jp} total {oldMp}->{mp} multiplier={JpMultiplier}");

@@ -12,6 +12,7 @@ public sealed record BattleUnit(int Slot, byte[] Data)
     public ulong Offset => Start + (ulong)(Slot * Stride);
     public byte Faction => (byte)((Data[5] >> 4) & 3);
     public BattleSide Side => BattleRules.Classify(this);
+    public UnitGender Gender => GameData.Gender(Data[FftLayout.BattleGenderFlags], Data[0]);
     public int NameId => (int)Read(0x1fc, 2);
     /// <summary>
     /// Byte 3 value 1 maps to job 0, and 74 through 93 map to jobs 0 through 19. Any other value

@@ -121,10 +121,10 @@ public sealed class EditableField : ObservableObject
 
     public uint DisplayMaximum { get; set; } = uint.MaxValue;
 
-    public EditableField(string label, string key, ulong offset, int width, uint min, uint max, uint initial, bool groupDigits = false)
+    public EditableField(string label, string key, ulong offset, int width, uint min, uint max, uint initial, bool isMoney = false)
     {
         this.label = label; Key = key; Offset = offset; Width = width;
-        Minimum = min; Maximum = max; original = value = latest = initial; GroupDigits = groupDigits;
+        Minimum = min; Maximum = max; original = value = latest = initial; GroupDigits = isMoney;
         // Both steps stop at the bounds; the explicit check also keeps the uint from wrapping
         // below zero.
         Decrease = new(() => Value = value > Minimum ? value - 1 : Minimum);

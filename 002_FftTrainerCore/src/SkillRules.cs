@@ -73,7 +73,7 @@ public sealed class SkillSlotViewModel : ObservableObject
     public bool CanChange => supported && identity == Field.SkillIdentity && UnitSkillRules.Matches(Slot, (int)current);
 
     private string Describe(uint id)
-        => Slot == SkillSlot.Primary ? text.SkillGroupName((int)id) : text.AbilityName((int)id);
+        => Slot == SkillSlot.Secondary ? text.SkillGroupName((int)id) : text.AbilityName((int)id);
 
     public string DisplayName => Describe(Field.Value);
     public string IdText => $"#{Field.Value} · 0x{Field.Value:X3}";
@@ -108,10 +108,10 @@ public sealed class SkillSlotViewModel : ObservableObject
         identity = newIdentity;
         // Binding only clean fields keeps a pending edit tied to the unit it was made for.
         if (!Field.IsDirty) Field.SkillIdentity = identity;
-        // The primary slot is read as one byte; the other slots are read as 16-bit values at the
+        // The secondary slot is read as one byte; the other slots are read as 16-bit values at the
         // slot's offset.
         current = (uint)Values.Bits(data.AsSpan(UnitSkillRules.Offset(Slot)),
-            Slot == SkillSlot.Primary ? ValueTypeCode.U8 : ValueTypeCode.U16);
+            Slot == SkillSlot.Secondary ? ValueTypeCode.U8 : ValueTypeCode.U16);
         supported = rules is not null && rules.Supported;
         this.rules = rules;
         BuildCandidates();
@@ -122,11 +122,11 @@ public sealed class SkillSlotViewModel : ObservableObject
 
     private void BuildCandidates()
     {
-        // Id 0 is always kept. Primary ids are kept without a lookup, while other ids are kept
+        // Id 0 is always kept. Secondary (group) ids are kept without a lookup, while other ids are kept
         // only if the catalog has an ability for them. Unsupported rules give an empty list.
         Candidates = supported
             ? ((SecondaryHackEnabled ? rules!.HackSecondary : rules!.Candidates(Slot)))
-                .Where(id => id == 0 || Slot == SkillSlot.Primary || text.HasAbility(id))
+                .Where(id => id == 0 || Slot == SkillSlot.Secondary || text.HasAbility(id))
                 .Select(id => new SkillCandidate(id, Describe((uint)id))).ToArray()
             : [];
         Notify(nameof(Candidates));

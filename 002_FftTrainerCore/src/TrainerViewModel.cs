@@ -278,7 +278,7 @@ public sealed class TrainerViewModel : ObservableObject
     public ObservableCollection<UnitViewModel> Units { get; } = new();
     public string RosterCountText => $"{Units.Count} / 50";
     public ObservableCollection<EditableField> Pending { get; } = new();
-    public EditableField Gil { get; } = new("", "Gil", 0x00D3FAD0, 4, 0, 99_999_999, 0, true)
+    public EditableField Gil { get; } = new("", "Gil", FftLayout.Gil, 4, 0, 99_999_999, 0, true)
     {
         LabelSource = () => Localizer.T("core.gil")
     };
