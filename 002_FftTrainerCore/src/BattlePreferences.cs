@@ -24,6 +24,20 @@ public sealed record BattlePreferences(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "FftTrainer", "battle-options.json");
 
+    /// <summary>A missing or unreadable file gives the defaults, which keep nothing.</summary>
+    public static BattlePreferences Load(string path)
+    {
+        try
+        {
+            return JsonSerializer.Deserialize<BattlePreferences>(File.ReadAllText(path)) ?? new BattlePreferences();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
+            or JsonException or NotSupportedException)
+        {
+            return new BattlePreferences();
+        }
+    }
+
     /// <summary>
     /// Write failures are ignored; the options simply aren't persisted. Property names follow the
     /// record parameters.

@@ -285,7 +285,7 @@ public sealed partial class GameSession : IGameSession, IBattleSession, IDisposa
                 // This is set before applying, so the next poll rereads the full snapshot even if
                 // the write throws.
                 refreshRequested = true;
-                var results = ApplyEdits(process, process.WriteBytes, process.ModuleBase, edits, layout);
+                var results = ApplyEdits(process, process.WriteBytes, process.ModuleBase, edits, layout, generation);
                 if (results.Any(result => result.Error is not null)) rewards.Reset(Localizer.T("core.rewards.writeFailedReset"));
                 return results;
             }
@@ -474,7 +474,34 @@ public sealed class SkillTables
                 Learned(unit, 47, index) && abilities.Take(16).Where((id, position) => id > 0 && id < 422 && Learned(unit, 50 + index * 3, position)).Any())
                 combos.Add(job);
         }
-        return new UnitSkillRules(secondJob, list, combos, main, true);
+        return new UnitSkillRules(secondJob, list, combos, main, true)
+        {
+            Learning = LearningPlan(unit, list),
+            HackSecondary = new[] { 0 }.Concat(list.Select(job => job.GroupId).Where(group => group != 0)).Distinct().ToArray(),
+        };
+    }
+    /// <summary>
+    /// The plan covers the first 16 positions of the group in the secondary slot with ids 1..421,
+    /// the same range the combos above count; a job the unit's gender flags forbid gets none.
+    /// </summary>
+    private SkillLearningPlan? LearningPlan(byte[] unit, IReadOnlyList<SkillJob> list)
+    {
+        var job = list.FirstOrDefault(item => item.GroupId == unit[7]);
+        if (unit[7] == 0 || job is null || (job.JobId == 91 && (unit[4] & 0x40) != 0) || (job.JobId == 92 && (unit[4] & 0x80) != 0))
+            return null;
+        int start = 50 + job.Index * 3;
+        var abilities = Abilities(job.GroupId);
+        var actions = new List<LearningAction>();
+        ushort mask = 0;
+        for (int position = 0; position < 16; position++)
+        {
+            if (abilities[position] is < 1 or > 421) continue;
+            actions.Add(new LearningAction(position, abilities[position], Learned(unit, start, position)));
+            // Position 10 is byte 1, bit 0x20, which is 0x2000 in the low-byte-first value.
+            mask |= (ushort)((0x80 >> position % 8) << 8 * (position / 8));
+        }
+        return new SkillLearningPlan(job.GroupId, job.Index, BinaryPrimitives.ReadUInt16LittleEndian(unit.AsSpan(start)),
+            unit[start + 2], mask, Convert.ToHexString(commands, job.GroupId * 25, 25), actions);
     }
 }
 public sealed class FailureStreak

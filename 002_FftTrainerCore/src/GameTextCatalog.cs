@@ -6,6 +6,7 @@
  * as side effects of those loads. Equipment stats are attached separately through LoadEquipment.
  */
 using System.Text.Json;
+using FftTrainer.GameFiles;
 
 namespace FftTrainer.Core;
 

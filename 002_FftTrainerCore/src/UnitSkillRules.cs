@@ -10,6 +10,12 @@ public sealed record UnitSkillRules(
     IReadOnlyList<int> Innate,
     bool Supported)
 {
+    /// <summary>Unlock plan for the job whose skill group sits in the secondary slot.</summary>
+    public SkillLearningPlan? Learning { get; init; }
+
+    /// <summary>What the secondary override offers: none, then every premium job's group.</summary>
+    public IReadOnlyList<int>? HackSecondary { get; init; }
+
     /// <summary>
     /// Always offers 0 first, then the Secondary list as given, or for other slots the learned ids
     /// within that slot's range minus innate ones, deduplicated and ascending.
