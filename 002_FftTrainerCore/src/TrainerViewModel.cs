@@ -380,6 +380,18 @@ public sealed class TrainerViewModel : ObservableObject
             Undo.Refresh();
         };
 
+    /// <summary>
+    /// Stages the selected unit's previewed skill unlock against the current connection, and
+    /// watches the staged fields like every other field.
+    /// </summary>
+    public bool StageLearning()
+    {
+        if (SelectedUnit is not { } unit || !CanEdit || !unit.Learning.Stage(generation)) return false;
+        foreach (var field in unit.Learning.Fields) Watch(field);
+        RefreshPending(); Undo.Refresh();
+        return true;
+    }
+
     public void RefreshLanguage()
     {
         gameText?.Load(Localizer.Instance.Language);
