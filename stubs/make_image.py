@@ -6,7 +6,7 @@ Usage: make_image.py SPEC IMAGE
 The image is addressed by module offset (RVA). It starts with a PE header whose two sections map
 file offsets to the addresses SkillTables and StatTables check (raw + 0x1000 below 0x700000,
 raw + 0x1C00 from there), and its 50 roster slots start empty (byte 1 = 0xFF). Each SPEC line then
-writes values; '#' starts a comment:
+writes values ('#' starts a comment), and the roster is copied to its two mirrors, as the game keeps it:
     <offset> u8|u16|u24|u32 <value>     one little-endian value
     <offset> bytes <hex> <hex> ...       raw bytes
 Offsets and values take Python integer syntax (0x... for hex).
@@ -16,6 +16,7 @@ import sys
 
 SIZE = 0x2F00000
 ROSTER, STRIDE, COUNT = 0x11A7D10, 600, 50
+MIRRORS = [0x02C82198, 0x02E80968]
 SECTIONS = [(0x400, 0x6FFC00, 0x1400), (0x700000, 0x200000, 0x701C00)]  # raw, size, rva
 
 
@@ -49,6 +50,8 @@ def main(spec, output):
         if offset < 0 or offset + len(data) > SIZE:
             sys.exit(f"{spec}:{number}: offset outside the image")
         image[offset:offset + len(data)] = data
+    for mirror in MIRRORS:
+        image[mirror:mirror + STRIDE * COUNT] = image[ROSTER:ROSTER + STRIDE * COUNT]
     with open(output, "wb") as file:
         file.write(image)
 
