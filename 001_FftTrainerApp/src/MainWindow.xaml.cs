@@ -49,7 +49,7 @@ public partial class MainWindow : Window
 
     private void RevertField(object sender, RoutedEventArgs e) => ((sender as FrameworkElement)?.DataContext as EditableField)?.Revert();
 
-    private void Language(object sender, RoutedEventArgs e) =>
+    private void SwitchLanguage(object sender, RoutedEventArgs e) =>
         Localizer.Instance.Language = UiLanguage.FromCode((sender as FrameworkElement)?.Tag as string);
 
     private void OpenBackups(object sender, RoutedEventArgs e)
