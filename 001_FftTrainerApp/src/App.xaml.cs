@@ -38,11 +38,13 @@ public partial class App : Application
         {
             ((PortraitConverter)app.Resources["Portrait"]).Reload();
             foreach (var unit in model.Units) unit.RefreshPortrait();
+            foreach (var unit in model.Allies.Concat(model.Guests).Concat(model.Enemies)) unit.RefreshPortrait();
         });
         Localizer.Instance.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName != nameof(Localizer.Language)) return;
             model.RefreshLanguage();
+            window.ApplyLanguage();
             (settings with { Language = Localizer.Instance.Language.Code }).Save(UiSettings.DefaultPath);
         };
         instance.StartListening(async token =>

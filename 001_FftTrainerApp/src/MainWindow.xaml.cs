@@ -1,11 +1,13 @@
 /*
  * The main window's handlers: a write asks DangerDialog first when a pending change needs it,
  * skill choices go through SkillSlotViewModel.Select, skill learning is previewed and staged,
- * single pending changes are reverted, the language is switched and the backup folder opened.
+ * the language is switched and the backup folder opened. A field is held against the poll while
+ * its text box has focus.
  */
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using FftTrainer.Core;
 
 namespace FftTrainer.App;
@@ -19,6 +21,31 @@ public partial class MainWindow : Window
         this.model = model;
         DataContext = model;
         InitializeComponent();
+        ApplyLanguage();
+    }
+
+    public void ApplyLanguage()
+    {
+        UiLanguage language = Localizer.Instance.Language;
+        FontFamily = new(language.SansFonts);
+        Language = System.Windows.Markup.XmlLanguage.GetLanguage(language.XmlLanguage);
+    }
+
+    private void BeginEdit(object sender, RoutedEventArgs e) => SetEditing(e.OriginalSource, true);
+
+    private void EndEdit(object sender, RoutedEventArgs e) => SetEditing(e.OriginalSource, false);
+
+    // The text box's binding resolves to the field itself or to the stat that wraps it.
+    private static void SetEditing(object source, bool editing)
+    {
+        if (source is not TextBox box) return;
+        var field = BindingOperations.GetBindingExpression(box, TextBox.TextProperty)?.ResolvedSource switch
+        {
+            EditableField edited => edited,
+            StatViewModel stat => stat.Raw,
+            _ => null,
+        };
+        if (field is not null) field.IsEditing = editing;
     }
 
     private async void Write(object sender, RoutedEventArgs e)
@@ -46,8 +73,6 @@ public partial class MainWindow : Window
     private void PreviewLearning(object sender, RoutedEventArgs e) => model.SelectedUnit?.Learning.BeginPreview();
 
     private void StageLearning(object sender, RoutedEventArgs e) => model.StageLearning();
-
-    private void RevertField(object sender, RoutedEventArgs e) => ((sender as FrameworkElement)?.DataContext as EditableField)?.Revert();
 
     private void SwitchLanguage(object sender, RoutedEventArgs e) =>
         Localizer.Instance.Language = UiLanguage.FromCode((sender as FrameworkElement)?.Tag as string);
