@@ -148,6 +148,7 @@ public sealed class BattleUnitViewModel : ObservableObject
         Notify(nameof(JobNext));
         Notify(nameof(JobJp));
         Notify(nameof(JobProgressText));
+        Notify(nameof(Level));
         Notify(nameof(Experience));
         Notify(nameof(CtLabel));
         Notify(nameof(CtTip));

@@ -264,6 +264,9 @@ public static class MemoryChunks
                     var length = (int)Math.Min((ulong)checked(count + width - 1), region.Size - offset - (ulong)part);
                     byte[]? partial = null;
                     try { partial = source.ReadBytes(address, length); } catch (IOException) { }
+                    // The width - 1 bytes past the page may lie in an unreadable page, so the page
+                    // alone is read once more before it is given up.
+                    if (partial == null && length > count) try { partial = source.ReadBytes(address, count); } catch (IOException) { }
                     if (partial != null)
                         yield return new MemoryBlock(address, partial, Math.Min(count, Math.Max(0, partial.Length - width + 1)));
                     part += count;

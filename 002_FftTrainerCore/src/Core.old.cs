@@ -250,7 +250,7 @@ public sealed class JobViewModel : ObservableObject
     {
         IsCurrent = isCurrent;
         Notify(nameof(IsCurrent)); Notify(nameof(IsDirty)); Notify(nameof(Level));
-        Notify(nameof(Next)); Notify(nameof(Diamonds));
+        Notify(nameof(Next)); Notify(nameof(Diamonds)); Notify(nameof(HasGrant));
         Jp.RefreshDescription();
     }
 }

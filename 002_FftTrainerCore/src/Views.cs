@@ -62,7 +62,7 @@ public sealed class BattleUnitViewModel : ObservableObject
     }
     public void Refresh(BattleUnit unit)
     {
-        Unit=unit;Notify(nameof(FactionLabel));Notify(nameof(JobLevel));Notify(nameof(JobNext));Notify(nameof(JobJp));Notify(nameof(JobProgressText));Notify(nameof(Experience));Notify(nameof(CtLabel));Notify(nameof(CtTip));
+        Unit=unit;Notify(nameof(FactionLabel));Notify(nameof(JobLevel));Notify(nameof(JobNext));Notify(nameof(JobJp));Notify(nameof(JobProgressText));Notify(nameof(Level));Notify(nameof(Experience));Notify(nameof(CtLabel));Notify(nameof(CtTip));
         // The ranges are updated before the values are re-read, so a new HP or MP value falls
         // within the new bounds.
         bool exact=!unit.IsDown&&unit.Hp!=0;Hp.SetMaximum(exact?unit.MaxHp:unit.Hp,exact?1u:unit.Hp);Mp.SetMaximum(unit.MaxMp);

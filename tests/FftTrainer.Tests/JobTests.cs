@@ -21,6 +21,8 @@ public class JobTests
         Assert.Equal((10u, 70u, 60u), (unit.Level.Value, unit.Brave.Value, unit.Faith.Value));
         unit.Brave.Value = 80;
         unit.Experience.Value = 50;
+        var grants = new List<bool>();
+        unit.Jobs[0].PropertyChanged += (_, e) => { if (e.PropertyName == nameof(JobViewModel.HasGrant)) grants.Add(unit.Jobs[0].HasGrant); };
         unit.Jobs[0].Add500.Execute(null);
         unit.Jobs[0].LevelUp.Execute(null);
         Assert.Contains(unit.Brave, trainer.Pending);
@@ -30,6 +32,7 @@ public class JobTests
         Assert.True(unit.Jobs[0].Jp.Value >= 500);
         Assert.NotEqual(0, game.Memory[Unit + 116] >> 4);
         Assert.Empty(trainer.Pending);
+        Assert.Equal([true, false], grants.Distinct());
     }
 
     [Fact]
@@ -95,6 +98,12 @@ public class JobTests
         await trainer.WriteAsync();
         Assert.Equal(1, BinaryPrimitives.ReadUInt16LittleEndian(game.Memory.AsSpan(0x1853EE0 + 0x30)));
         Assert.Equal(100, game.Memory[0x1853CE0 + 0x41]);
+        var ally = trainer.Allies[0];
+        var levels = new List<string>();
+        ally.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(BattleUnitViewModel.Level)) levels.Add(ally.Level); };
+        game.Memory[0x1853CE0 + 41] = 12;
+        trainer.ApplySnapshot(game.Snapshot());
+        Assert.Contains(Localizer.F("core.unit.levelShort", 12), levels);
 
         trainer.KeepBattleOptions = true;
         trainer.LockHp = true;
