@@ -22,16 +22,16 @@ public sealed record BattleUnit(int Slot, byte[] Data)
     /// <summary>
     /// Job 3 reads the low nibble of byte 0xe5, and even jobs read the high nibble.
     /// </summary>
-    public int? JobLevel => JobIndex < 0 ? null : (int)((Data[0xe4 + JobIndex / 2] >> (1 - JobIndex % 2) * 4) & 0xf);
-    public uint? CurrentJp => JobIndex < 0 ? null : (uint)Read(0xf0 + JobIndex * 2, 2);
-    public uint? TotalJp => JobIndex < 0 ? null : (uint)Read(0x11e + JobIndex * 2, 2);
+    public int? JobLevel => JobIndex < 0 ? null : (Data[0xe4 + JobIndex / 2] >> (1 - JobIndex % 2) * 4) & 0xf;
+    public uint? CurrentJp => JobIndex < 0 ? null : Read(0xf0 + JobIndex * 2, 2);
+    public uint? TotalJp => JobIndex < 0 ? null : Read(0x11e + JobIndex * 2, 2);
     public byte Ct => Data[0x41];
     public byte DeathCountdown => Data[0x07];
     public bool IsDown => (Data[0x61] & 32) != 0;
-    public uint Hp => (uint)Read(0x30, 2);
-    public uint MaxHp => (uint)Read(0x32, 2);
-    public uint Mp => (uint)Read(0x34, 2);
-    public uint MaxMp => (uint)Read(0x36, 2);
+    public uint Hp => Read(0x30, 2);
+    public uint MaxHp => Read(0x32, 2);
+    public uint Mp => Read(0x34, 2);
+    public uint MaxMp => Read(0x36, 2);
     /// <summary>
     /// A value of 255 in byte 1 or a max HP of zero marks an empty slot.
     /// </summary>

@@ -170,12 +170,12 @@ public sealed class GameProcess : IMemorySource, IDisposable
         // With no range given, the walk covers the 64-bit user-mode address space. It also stops
         // when VirtualQueryEx finds nothing more.
         var end = range is { } bounded ? checked(bounded.Address + bounded.Size) : 0x0000_8000_0000_0000L;
-        while (address < (ulong)end && Native.VirtualQueryEx(handle, (nuint)address, out var info, (nuint)Marshal.SizeOf<Native.MemoryInfo>()) != 0)
+        while (address < end && Native.VirtualQueryEx(handle, (nuint)address, out var info, (nuint)Marshal.SizeOf<Native.MemoryInfo>()) != 0)
         {
             var next = checked((ulong)info.BaseAddress + info.RegionSize);
             if (next <= address) yield break; // Defensively stop rather than looping forever.
             if (info.State == 0x1000U && Writable(info.Protect) && (!privateOnly || info.Type == 0x20000U))
-                yield return new MemoryRegion(address, Math.Min(next, (ulong)end) - address);
+                yield return new MemoryRegion(address, Math.Min(next, end) - address);
             address = next;
         }
     }

@@ -21,7 +21,7 @@ public sealed class SkillLearningViewModel : ObservableObject
     /// Previewing needs a live plan for the group shown in the secondary slot, no unsaved secondary
     /// edit, no dirty Learn field and no authorization still active.
     /// </summary>
-    public bool CanPreview => live != null && live.Group == (long)Secondary.Value && !Secondary.IsDirty && !Fields.Any(item => item.IsDirty) && authorization?.Active != true;
+    public bool CanPreview => live != null && live.Group == Secondary.Value && !Secondary.IsDirty && !Fields.Any(item => item.IsDirty) && authorization?.Active != true;
     /// <summary>
     /// Staging also needs at least one ability to add, a preview whose plan state and identity
     /// still match the live read, and a known name for every action.
@@ -31,7 +31,7 @@ public sealed class SkillLearningViewModel : ObservableObject
     /// The first matching case wins. A pending secondary edit or a group mismatch outranks pending
     /// learning edits, which outrank a missing plan, an all-learned plan and missing ability names.
     /// </summary>
-    public string Status => Localizer.T(Secondary.IsDirty ? "core.learn.pendingSecondary" : live != null && live.Group != (long)Secondary.Value ? "core.learn.pendingSecondary" : Fields.Any(item => item.IsDirty) ? "core.learn.pendingLearning" : live == null ? "core.learn.unavailable" : plan?.AddedCount == 0 ? "core.learn.allLearned" : plan?.Actions.Any(action => !text.HasAbility(action.Id)) == true ? "core.learn.missingNames" : "core.learn.hint");
+    public string Status => Localizer.T(Secondary.IsDirty ? "core.learn.pendingSecondary" : live != null && live.Group != Secondary.Value ? "core.learn.pendingSecondary" : Fields.Any(item => item.IsDirty) ? "core.learn.pendingLearning" : live == null ? "core.learn.unavailable" : plan?.AddedCount == 0 ? "core.learn.allLearned" : plan?.Actions.Any(action => !text.HasAbility(action.Id)) == true ? "core.learn.missingNames" : "core.learn.hint");
     public string Title => plan == null ? "—" : $"{text.SkillGroupName(plan.Group)} · #{plan.Group}";
     public string Counts => plan == null ? "—" : Localizer.F("core.learn.counts", plan.Actions.Count, plan.LearnedCount, plan.AddedCount);
     /// <summary>

@@ -17,7 +17,7 @@ public static class UnitStats
     /// 1,638,400, multiplier 10, bonus 2 gives 12.
     /// </summary>
     public static int Display(uint raw, int multiplier, int bonus, int cap) =>
-        (int)Math.Min(cap, Math.Clamp((long)raw * multiplier / Denominator, 1, cap) + bonus);
+        (int)Math.Min(cap, Math.Clamp(raw * multiplier / Denominator, 1, cap) + bonus);
 
     public static int[] Calculate(IReadOnlyList<uint> raw, UnitStatRules rules) =>
         Enumerable.Range(0, 5).Select(i => Display(raw[i], rules.Multipliers[i], rules.Bonuses[i], Cap(i)))
@@ -39,7 +39,7 @@ public static class UnitStats
         long low = portion <= 1 ? 0 : Ceiling(portion * Denominator);
         long high = target == cap ? RawMaximum : Math.Min(RawMaximum, Ceiling((portion + 1) * Denominator) - 1);
         if (low > high) return false;
-        uint value = (uint)Math.Clamp((long)oldRaw, low, high);
+        uint value = (uint)Math.Clamp(oldRaw, low, high);
         if (Display(value, multiplier, bonus, cap) != target) return false;
         raw = value;
         return true;
