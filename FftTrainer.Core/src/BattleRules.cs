@@ -19,10 +19,10 @@ public static class BattleRules
         // When this flag byte is not 1, units are returned only if a living player and a living
         // enemy both exist. Otherwise the list is empty.
         var loaded = source.ReadBytes(moduleBase + InBattleFlag, 1)[0] == 1;
-        var data = source.ReadBytes(moduleBase + BattleUnit.Start, 23 * BattleUnit.Stride);
+        var data = source.ReadBytes(moduleBase + BattleUnit.Start, BattleUnit.Count * BattleUnit.Stride);
         // All 23 slots come from one read and are copied per slot, so each unit is a snapshot.
         // Slots that fail Valid are dropped.
-        var units = Enumerable.Range(0, 23).Select(slot => new BattleUnit(slot, data.AsSpan(slot * BattleUnit.Stride, BattleUnit.Stride).ToArray())).Where(unit => unit.Valid).ToArray();
+        var units = Enumerable.Range(0, BattleUnit.Count).Select(slot => new BattleUnit(slot, data.AsSpan(slot * BattleUnit.Stride, BattleUnit.Stride).ToArray())).Where(unit => unit.Valid).ToArray();
         if (loaded) return units;
         return units.Any(unit => unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0) && units.Any(unit => unit.Side == BattleSide.Enemy && !unit.IsDown && unit.Hp > 0) ? units : [];
     }
@@ -79,7 +79,7 @@ public static class BattleRules
         if (!alwaysMove && !alwaysAct) return;
         foreach (var unit in players)
         {
-            if ((uint)unit.Slot >= 23 || unit.Side != BattleSide.Player || unit.IsDown || unit.Hp == 0) continue;
+            if ((uint)unit.Slot >= BattleUnit.Count || unit.Side != BattleSide.Player || unit.IsDown || unit.Hp == 0) continue;
             var start = checked(moduleBase + unit.Offset);
             var before = source.ReadBytes(start + 440, 3);
             // Re-reads identity, HP and the down bit live, so a write is dropped if the slot
@@ -134,7 +134,7 @@ public static class BattleRules
         // Maps each allowed field and width to its highest value; unmatched pairs give null and
         // are rejected. Field 441 may only clear bits 0 and 1. Job-level bytes allow 136 (0x88).
         // JP entries are 2 bytes per job, up to 9999.
-        uint? valid = (field, edit.Width) switch { (0x42, 1) when unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 => FftLayout.MaxBattleMove, (0x43, 1) when unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 => FftLayout.MaxBattleJump, (0x28, 1) when unit.Side == BattleSide.Player => 99u, (0x30, 2) => unit.IsDown || unit.Hp == 0 ? 0u : unit.MaxHp, (0x34, 2) => unit.MaxMp, (0x2A or 0x2C or 0x41, 1) => 100u, (0x07, 1) when unit.Side == BattleSide.Player && unit.IsDown && unit.DeathCountdown != 255 && unit.DeathCountdown < 3 && edit.After == 3 => 3u, (441, 1) when unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 && unit.Data[440] == 1 && edit.Before == unit.Data[441] && (edit.After & ~3u) == (edit.Before & ~3u) && (edit.After & ~edit.Before) == 0 => 255u, (442, 1) when edit.After == 0 && unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 && unit.Data[440] == 1 => 0u, (FftLayout.BattleCastTime, 1) when edit.After == 1 && unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 && (unit.Data[0x61] & 8) != 0 && unit.Data[FftLayout.BattleCastTime] is >= 2 and <= 254 && edit.Before == unit.Data[FftLayout.BattleCastTime] => 1u, (>= 0xe4 and <= 0xed, 1) when unit.Side == BattleSide.Player && ValidJobLevels(unit, field, edit.After) => 136u, (>= 0xf0 and < 0x118, 2) when unit.Side == BattleSide.Player && (field - 0xf0) % 2 == 0 && GameData.IsJobAvailable((field - 0xf0) / 2, unit.Gender) => 9999u, (>= 0x11e and < 0x146, 2) when unit.Side == BattleSide.Player && (field - 0x11e) % 2 == 0 && GameData.IsJobAvailable((field - 0x11e) / 2, unit.Gender) => 9999u, _ => null
+        uint? valid = (field, edit.Width) switch { (FftLayout.BattleMove, 1) when unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 => FftLayout.MaxBattleMove, (FftLayout.BattleJump, 1) when unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 => FftLayout.MaxBattleJump, (0x28, 1) when unit.Side == BattleSide.Player => 99u, (0x30, 2) => unit.IsDown || unit.Hp == 0 ? 0u : unit.MaxHp, (0x34, 2) => unit.MaxMp, (0x2A or 0x2C or 0x41, 1) => 100u, (0x07, 1) when unit.Side == BattleSide.Player && unit.IsDown && unit.DeathCountdown != 255 && unit.DeathCountdown < 3 && edit.After == 3 => 3u, (441, 1) when unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 && unit.Data[440] == 1 && edit.Before == unit.Data[441] && (edit.After & ~3u) == (edit.Before & ~3u) && (edit.After & ~edit.Before) == 0 => 255u, (442, 1) when edit.After == 0 && unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 && unit.Data[440] == 1 => 0u, (FftLayout.BattleCastTime, 1) when edit.After == 1 && unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp > 0 && (unit.Data[0x61] & 8) != 0 && unit.Data[FftLayout.BattleCastTime] is >= 2 and <= 254 && edit.Before == unit.Data[FftLayout.BattleCastTime] => 1u, (>= 0xe4 and <= 0xed, 1) when unit.Side == BattleSide.Player && ValidJobLevels(unit, field, edit.After) => 136u, (>= 0xf0 and < 0x118, 2) when unit.Side == BattleSide.Player && (field - 0xf0) % 2 == 0 && GameData.IsJobAvailable((field - 0xf0) / 2, unit.Gender) => 9999u, (>= 0x11e and < 0x146, 2) when unit.Side == BattleSide.Player && (field - 0x11e) % 2 == 0 && GameData.IsJobAvailable((field - 0x11e) / 2, unit.Gender) => 9999u, _ => null
         };
         if (valid is null) throw new System.IO.IOException(Localizer.T("core.error.battleField"));
         if (edit.After > valid) throw new System.IO.IOException(Localizer.T("core.error.battleLimit"));

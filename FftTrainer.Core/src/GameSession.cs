@@ -97,7 +97,7 @@ public sealed partial class GameSession : IGameSession, IBattleSession, IDisposa
         this.layout = layout ?? new FftLayout();
         // Rows are read as 562 bytes each, so a smaller stride would make consecutive slots
         // overlap.
-        if (this.layout.RosterStride < 562 || this.layout.RosterCount < 1) throw new ArgumentOutOfRangeException(nameof(layout));
+        if (this.layout.RosterStride < FftLayout.UnitSize || this.layout.RosterCount < 1) throw new ArgumentOutOfRangeException(nameof(layout));
     }
     public void Start()
     {
@@ -169,7 +169,7 @@ public sealed partial class GameSession : IGameSession, IBattleSession, IDisposa
                     // 200 ms delay) or right after Write. Battle state is read on every poll.
                     if (cached is null || refreshRequested || tick++ % 5 == 0) { cached = ReadSnapshot(process, process.ModuleBase, generation, layout); refreshRequested = false; }
                     var battle = BattleRules.Read(process, process.ModuleBase);
-                    turnPlayers = battle.Where(unit => unit.Side == 0 && !unit.IsDown && unit.Hp != 0).ToArray();
+                    turnPlayers = battle.Where(unit => unit.Side == BattleSide.Player && !unit.IsDown && unit.Hp != 0).ToArray();
                     // Leaving battle switches helpers off unless keepOptions is set.
                     if (!keepOptions && !BattleRules.IsInBattle(battle)
                         && (lockHp || infiniteMp || guestLockHp || freezeCountdown || lockCt
@@ -242,7 +242,7 @@ public sealed partial class GameSession : IGameSession, IBattleSession, IDisposa
 
     public static GameSnapshot ReadSnapshot(IMemorySource source, ulong moduleBase, long generation, FftLayout layout)
     {
-        uint frame = BinaryPrimitives.ReadUInt32LittleEndian(source.ReadBytes(moduleBase + 0xD40110, 4));
+        uint gil = BinaryPrimitives.ReadUInt32LittleEndian(source.ReadBytes(moduleBase + FftLayout.Gil, 4));
         var units = new List<UnitSnapshot>();
         var tables = StatTables.TryLoad(source, moduleBase);
         var skillTables = SkillTables.TryLoad(source, moduleBase);
@@ -250,16 +250,16 @@ public sealed partial class GameSession : IGameSession, IBattleSession, IDisposa
         {
             // With checked, an overflow of either slot*stride or the address addition throws
             // instead of wrapping. Slots whose second byte is 0xFF are skipped.
-            var row = source.ReadBytes(checked(moduleBase + 0x11A7D10 + (ulong)(slot * layout.RosterStride)), 562);
-            if (row[1] != 0xFF) units.Add(new UnitSnapshot(slot, row, tables?.ReadUnit(row), skillTables?.ReadUnit(row)));
+            var row = source.ReadBytes(checked(moduleBase + FftLayout.Roster + (ulong)(slot * layout.RosterStride)), FftLayout.UnitSize);
+            if (row[FftLayout.SlotMarker] != 0xFF) units.Add(new UnitSnapshot(slot, row, tables?.ReadUnit(row), skillTables?.ReadUnit(row)));
         }
-        var options = source.ReadBytes(moduleBase + 0x11A7C00, 261);
+        var inventory = source.ReadBytes(moduleBase + FftLayout.Inventory, FftLayout.InventoryCount);
         var battle = BattleRules.Read(source, moduleBase);
-        var movement = source.ReadBytes(moduleBase + 0x11A7A1B, 96);
+        var poaching = source.ReadBytes(moduleBase + FftLayout.Poaching, FftLayout.PoachingCount);
         // Helper flags default to off and multipliers to 1 here; PollAsync overlays the live
         // values with `with`.
-        return new GameSnapshot(generation, frame, units, options, battle, false, false, null, false, false, false,
-            1, 1, movement, false, false, false, false, 0, null);
+        return new GameSnapshot(generation, gil, units, inventory, battle, false, false, null, false, false, false,
+            1, 1, poaching, false, false, false, false, 0, null);
     }
     public IReadOnlyList<WriteResult> Write(long expectedGeneration, IReadOnlyList<MemoryEdit> edits)
     {
@@ -376,31 +376,32 @@ public sealed class StatTables
     {
         try
         {
-            var job = Read((uint)(0x784230 + unit[2] * 0x31), 0x31);
-            // HP and MP bytes alternate: for i = 2, HP is at 18 and MP is at 19.
-            var trueHp = Enumerable.Range(0, 5).Select(i => job[14 + i * 2]).ToArray();
-            var trueMp = Enumerable.Range(0, 5).Select(i => job[15 + i * 2]).ToArray();
+            var job = Read((uint)(0x784230 + unit[FftLayout.Job] * 0x31), 0x31);
+            // Growth and multiplier bytes alternate: for i = 2, the growth is at 18 and the
+            // multiplier at 19.
+            var growth = Enumerable.Range(0, 5).Select(i => job[14 + i * 2]).ToArray();
+            var multipliers = Enumerable.Range(0, 5).Select(i => job[15 + i * 2]).ToArray();
             var bonus = new int[5];
-            int level = job[0x18];
-            int move = job[0x19] & 0x7F;
+            int move = job[0x18];
+            int jump = job[0x19] & 0x7F;
             for (int slot = 0; slot < 7; slot++)
             {
-                ushort value = BinaryPrimitives.ReadUInt16LittleEndian(unit.AsSpan(14 + slot * 2));
+                ushort value = BinaryPrimitives.ReadUInt16LittleEndian(unit.AsSpan(FftLayout.Equipment + slot * 2));
                 // 0xFF marks an empty slot. Any larger value rejects the whole unit.
                 if (value == 0xFF) continue;
                 if (value > 0xFF) return null;
-                var item = Read((uint)(0x80CE90 + value * 0xC), 0xC);
-                var wep = Read((uint)(0x80E2A0 + item[7] * 0x1A), 0x1A);
-                bonus[3] += wep[0]; bonus[4] += wep[1]; bonus[2] += wep[2];
-                level += wep[3]; move += wep[4];
+                var item = Read((uint)(ItemTables.Common + value * 0xC), 0xC);
+                var changes = Read((uint)(ItemTables.Bonus + item[7] * 0x1A), 0x1A);
+                bonus[3] += changes[0]; bonus[4] += changes[1]; bonus[2] += changes[2];
+                move += changes[3]; jump += changes[4];
                 if ((item[3] & 0x30) != 0)
                 {
-                    var accessory = Read((uint)(0x80DEB0 + item[4] * 2), 2);
-                    bonus[0] += accessory[0]; bonus[1] += accessory[1];
+                    var armor = Read((uint)(ItemTables.Armor + item[4] * 2), 2);
+                    bonus[0] += armor[0]; bonus[1] += armor[1];
                 }
             }
-            // Move is capped at 7 after equipment bonuses are added.
-            return new UnitStatRules(trueHp, trueMp, bonus, level, Math.Min(7, move));
+            // Jump is capped at 7 after equipment bonuses are added.
+            return new UnitStatRules(growth, multipliers, bonus, move, Math.Min(7, jump));
         }
         catch (Exception ex) when (ex is IOException or InvalidDataException or Win32Exception or OverflowException) { return null; }
     }
@@ -442,7 +443,7 @@ public sealed class SkillTables
         .ToArray();
     public UnitSkillRules? ReadUnit(byte[] unit)
     {
-        if (unit.Length < 562 || unit[2] >= 174) return null;
+        if (unit.Length < FftLayout.UnitSize || unit[2] >= 174) return null;
         byte currentJob = unit[2], secondJob = jobs[currentJob * 49];
         var main = new[] { 1, 3, 5, 7 }.Select(offset =>
             (int)BinaryPrimitives.ReadUInt16LittleEndian(jobs.AsSpan(currentJob * 49 + offset))).ToArray();
