@@ -446,7 +446,7 @@ public sealed class TrainerViewModel : ObservableObject
         {
             // Caps ids at 96 poaching or 261 inventory entries. A shorter array limits the count
             // further.
-            var count = Math.Min(quantities.Length, poaching ? 96 : 261);
+            var count = Math.Min(quantities.Length, poaching ? FftLayout.PoachingCount : FftLayout.InventoryCount);
             for (int id = 0; id < count; id++)
             {
                 var item = Items.FirstOrDefault(item => item.Id == id && item.IsPoaching == poaching);

@@ -18,7 +18,7 @@ namespace FftTrainer.Core;
 /// </summary>
 public sealed class UnitViewModel : ObservableObject
 {
-    private const ulong RosterBase = 0x11A7D10;
+    private const ulong RosterBase = FftLayout.Roster;
 
     private readonly GameTextCatalog text;
     private UnitSnapshot? last;
@@ -121,10 +121,10 @@ public sealed class UnitViewModel : ObservableObject
                 Read(snapshot.Data, offset, width), isMoney: false)
                 { LabelSource = () => $"{Name} {label()}" };
 
-        Level = M(Key("core.unit.level"), "Level", 29, 1, 1, 99);
-        Experience = M(Key("core.unit.experience"), "Experience", 28, 1, 0, 99);
-        Brave = M(Key("core.unit.brave"), "Brave", 30, 1, 0, 100);
-        Faith = M(Key("core.unit.faith"), "Faith", 31, 1, 0, 100);
+        Level = M(Key("core.unit.level"), "Level", FftLayout.Level, 1, 1, 99);
+        Experience = M(Key("core.unit.experience"), "Experience", FftLayout.Experience, 1, 0, 99);
+        Brave = M(Key("core.unit.brave"), "Brave", FftLayout.Brave, 1, 0, 100);
+        Faith = M(Key("core.unit.faith"), "Faith", FftLayout.Faith, 1, 0, 100);
         var slots = new[] { "core.skill.secondary", "core.skill.reaction", "core.skill.support", "core.skill.movement" };
         // Builds one field per SkillSlot value and indexes the key array by the enum's integer, so
         // those values must stay within 0–3. The secondary slot is one byte (0–255), and the other
@@ -145,7 +145,7 @@ public sealed class UnitViewModel : ObservableObject
         // Row i reads three bytes at 32 + 3·i: Max HP at 32, Max MP at 35, Speed at 38, PA at 41
         // and MA at 44. Each is capped at the 24-bit maximum of 16,777,215.
         Stats = statNames.Select((name, i) => new StatViewModel(
-            this, i, name, M(Key(name), "RawStat", 32 + i * 3, 3, 0, 16_777_215)))
+            this, i, name, M(Key(name), "RawStat", FftLayout.RawStats + i * 3, 3, 0, UnitStats.RawMaximum)))
             .ToArray();
 
         // The growth buttons are enabled only while growth rules exist and the level is below 99.
@@ -157,17 +157,17 @@ public sealed class UnitViewModel : ObservableObject
 
         // Each of the eleven job-level bytes from offset 116 serves two jobs, so job i uses
         // levels[i / 2].
-        var levels = Enumerable.Range(0, 11).Select(i => M(Key("core.unit.jobLevels"), "JobLevels", 116 + i, 1, 0, 255)).ToArray();
+        var levels = Enumerable.Range(0, 11).Select(i => M(Key("core.unit.jobLevels"), "JobLevels", FftLayout.JobLevels + i, 1, 0, 255)).ToArray();
         // Hidden indices among the 22 are skipped. Job i takes its name from text entry 74 + i,
         // its JP from two bytes at 128 + 2·i and its J-EXP from 174 + 2·i, both capped at 9999.
         // For job 3 those offsets are 134 and 180.
-        Jobs = Enumerable.Range(0, 22)
+        Jobs = Enumerable.Range(0, FftLayout.JobCount)
             .Where(i => !GameData.IsJobHidden(i))
             .Select(i => new JobViewModel(
                 () => this.text.JobName(74 + i),
                 i,
-                M(() => this.text.JobName(74 + i) + " JP", "Jp", 128 + i * 2, 2, 0, 9999),
-                M(() => this.text.JobName(74 + i) + " J-EXP", "TotalJp", 174 + i * 2, 2, 0, 9999),
+                M(() => this.text.JobName(74 + i) + " JP", "Jp", FftLayout.CurrentJp + i * 2, 2, 0, 9999),
+                M(() => this.text.JobName(74 + i) + " J-EXP", "TotalJp", FftLayout.TotalJp + i * 2, 2, 0, 9999),
                 levels[i / 2]))
             .ToArray();
         // Subscribed once, after every field exists, so any field's dirty change raises IsDirty on
@@ -190,13 +190,13 @@ public sealed class UnitViewModel : ObservableObject
         // Clamps the target to 99. From level 97, Grow(5) passes a span of 97 to 99 to
         // UnitStats.Grow along with the current raw stats.
         int target = Math.Min(99, (int)Level.Value + levels);
-        uint[] decision = UnitStats.Grow(Stats.Select(s => s.Raw.Value).ToArray(),
+        uint[] grown = UnitStats.Grow(Stats.Select(s => s.Raw.Value).ToArray(),
             (int)Level.Value, target, StatRules.Growth);
 
         // Raw stats are written before Level, so the RefreshStats run that the Level change
         // triggers sees the grown values.
         for (int i = 0; i < Stats.Count; i++)
-            Stats[i].Raw.Value = decision[i];
+            Stats[i].Raw.Value = grown[i];
         Level.Value = (uint)target; // last, so derived values are computed exactly once
     }
 
@@ -230,9 +230,9 @@ public sealed class UnitViewModel : ObservableObject
     {
         // The name id is the two bytes at offset 560, and byte 0 equal to 1 marks the protagonist.
         // Byte 2 feeds both the portrait identity and the job name.
-        Name = text.UnitName((int)Read(data, 560, 2));
-        IsProtagonist = data[0] == 1;
-        var gender = GameData.Gender(data[4], data[0]);
+        Name = text.UnitName((int)Read(data, FftLayout.NameId, 2));
+        IsProtagonist = data[FftLayout.Character] == 1;
+        var gender = GameData.Gender(data[FftLayout.GenderFlags], data[FftLayout.Character]);
         Gender = Localizer.T(gender switch
         {
             UnitGender.Female => "core.gender.female",
@@ -240,8 +240,8 @@ public sealed class UnitViewModel : ObservableObject
             _ => "core.gender.male",
         });
         var identity = new PortraitIdentity(
-            data[0],
-            data[2],
+            data[FftLayout.Character],
+            data[FftLayout.Job],
             PortraitGender(gender));
         // Portrait is replaced and announced only when the identity differs, so an unchanged unit
         // raises no Portrait change.
@@ -250,7 +250,7 @@ public sealed class UnitViewModel : ObservableObject
             Portrait = identity;
             Notify(nameof(Portrait));
         }
-        Job = text.JobName(data[2]);
+        Job = text.JobName(data[FftLayout.Job]);
         Notify(nameof(Name));
         Notify(nameof(Initial));
         Notify(nameof(Number));
@@ -319,8 +319,8 @@ public sealed class UnitViewModel : ObservableObject
         {
             var job = Jobs[i];
             job.RefreshSkills(snapshot.Skills?.Jobs.FirstOrDefault(item => item.Index == i));
-            Jobs[i].RefreshAvailability(GameData.Gender(snapshot.Data[4], snapshot.Data[0]));
-            Jobs[i].Refresh(i == GameData.JobIndex(snapshot.Data[2]));
+            Jobs[i].RefreshAvailability(GameData.Gender(snapshot.Data[FftLayout.GenderFlags], snapshot.Data[FftLayout.Character]));
+            Jobs[i].Refresh(i == GameData.JobIndex(snapshot.Data[FftLayout.Job]));
         }
 
         var skillTable = snapshot.Skills;
@@ -338,7 +338,7 @@ public sealed class UnitViewModel : ObservableObject
         Equipment = names
             .Select((name, i) =>
             {
-                uint item = Read(snapshot.Data, 14 + i * 2, 2);
+                uint item = Read(snapshot.Data, FftLayout.Equipment + i * 2, 2);
                 return new EquipmentViewModel(
                     Localizer.T("core.equip." + name),
                     item == 255
