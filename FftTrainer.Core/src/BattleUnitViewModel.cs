@@ -114,10 +114,10 @@ public sealed class BattleUnitViewModel : ObservableObject
         Job = text.JobName(unit.Data[3]);
         // Only a single roster entry whose identity bytes match this unit lends it a name.
         var matches = roster.Where(item =>
-            item.Data[0] == unit.Data[0]
-            && item.Data[29] == unit.Data[41]
-            && item.Data[30] == unit.Data[43]
-            && item.Data[31] == unit.Data[45]).ToArray();
+            item.Data[FftLayout.Character] == unit.Data[0]
+            && item.Data[FftLayout.Level] == unit.Data[41]
+            && item.Data[FftLayout.Brave] == unit.Data[43]
+            && item.Data[FftLayout.Faith] == unit.Data[45]).ToArray();
         // Only player units borrow a roster name, and only when exactly one entry matches roster
         // bytes 29–31 against battle bytes 41, 43 and 45. Otherwise the name falls back to the job
         // alone for guests, or to the side plus the job for everyone else.
@@ -125,7 +125,7 @@ public sealed class BattleUnitViewModel : ObservableObject
         var fallback = Localizer.T(unit.Side == BattleSide.Player ? "core.side.player"
             : unit.Side == BattleSide.Guest ? "core.side.guest" : "core.side.enemy");
         Name = text.KnownUnitName(unit.NameId)
-            ?? (owner != null ? text.UnitName((int)Values.Bits(owner.Data.AsSpan(560), ValueTypeCode.U16))
+            ?? (owner != null ? text.UnitName((int)Values.Bits(owner.Data.AsSpan(FftLayout.NameId), ValueTypeCode.U16))
             : unit.Side == BattleSide.Guest ? Job
             : fallback + " · " + Job);
     }

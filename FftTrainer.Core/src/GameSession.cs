@@ -443,14 +443,14 @@ public sealed class SkillTables
         .ToArray();
     public UnitSkillRules? ReadUnit(byte[] unit)
     {
-        if (unit.Length < FftLayout.UnitSize || unit[2] >= 174) return null;
-        byte currentJob = unit[2], secondJob = jobs[currentJob * 49];
+        if (unit.Length < FftLayout.UnitSize || unit[FftLayout.Job] >= 174) return null;
+        byte currentJob = unit[FftLayout.Job], secondJob = jobs[currentJob * 49];
         var main = new[] { 1, 3, 5, 7 }.Select(offset =>
             (int)BinaryPrimitives.ReadUInt16LittleEndian(jobs.AsSpan(currentJob * 49 + offset))).ToArray();
         // The "is" pattern binds tighter than &&, so this reads as (unit[0] is 1, 128 or 129) &&
         // (job range test) && secondJob in 1..175.
-        bool premium = unit[0] is 1 or 128 or 129 && ((currentJob >= 74 && currentJob <= 93)
-            || (unit[0] == 1 && currentJob == 1))
+        bool premium = unit[FftLayout.Character] is 1 or 128 or 129 && ((currentJob >= 74 && currentJob <= 93)
+            || (unit[FftLayout.Character] == 1 && currentJob == 1))
             && secondJob > 0 && secondJob < 176;
         var list = new List<SkillJob>();
         var combos = new List<int>();
@@ -458,7 +458,7 @@ public sealed class SkillTables
         for (int index = 0; index < 20; index++)
         {
             // Index 0 maps to job 1 when unit[0] is 1. Otherwise indices 0..19 map to jobs 74..93.
-            int current = index == 0 && unit[0] == 1 ? 1 : 74 + index;
+            int current = index == 0 && unit[FftLayout.Character] == 1 ? 1 : 74 + index;
             byte job = jobs[current * 49];
             // One group number of 176 or more discards the whole list and reports the unit as
             // non-premium.
@@ -466,13 +466,13 @@ public sealed class SkillTables
             var abilities = Abilities(job);
             // Each index owns 3 bytes of learned bits at 50 + index*3, which is 24 bits for 22
             // positions.
-            var enabled = abilities.Where((id, position) => id is > 0 and < 510 && Learned(unit, 50 + index * 3, position)).ToArray();
+            var enabled = abilities.Where((id, position) => id is > 0 and < 510 && Learned(unit, FftLayout.LearnedSkills + index * 3, position)).ToArray();
             list.Add(new SkillJob(index, current, job, abilities.Where(id => id is > 0 and < 510).ToArray(), enabled));
-            bool passiveAvailable = (current != 91 || (unit[4] & 0x40) == 0) && (current != 92 || (unit[4] & 0x80) == 0);
+            bool passiveAvailable = (current != 91 || (unit[FftLayout.GenderFlags] & 0x40) == 0) && (current != 92 || (unit[FftLayout.GenderFlags] & 0x80) == 0);
             // Only the first 16 abilities count here, with ids 1..421, and bit `index` of the
             // field at 47 must also be set.
             if (job != 0 && job != secondJob && current != 93 && passiveAvailable &&
-                Learned(unit, 47, index) && abilities.Take(16).Where((id, position) => id > 0 && id < 422 && Learned(unit, 50 + index * 3, position)).Any())
+                Learned(unit, FftLayout.AvailableJobs, index) && abilities.Take(16).Where((id, position) => id > 0 && id < 422 && Learned(unit, FftLayout.LearnedSkills + index * 3, position)).Any())
                 combos.Add(job);
         }
         return new UnitSkillRules(secondJob, list, combos, main, true)
@@ -487,10 +487,10 @@ public sealed class SkillTables
     /// </summary>
     private SkillLearningPlan? LearningPlan(byte[] unit, IReadOnlyList<SkillJob> list)
     {
-        var job = list.FirstOrDefault(item => item.GroupId == unit[7]);
-        if (unit[7] == 0 || job is null || (job.JobId == 91 && (unit[4] & 0x40) != 0) || (job.JobId == 92 && (unit[4] & 0x80) != 0))
+        var job = list.FirstOrDefault(item => item.GroupId == unit[FftLayout.SecondarySkill]);
+        if (unit[FftLayout.SecondarySkill] == 0 || job is null || (job.JobId == 91 && (unit[FftLayout.GenderFlags] & 0x40) != 0) || (job.JobId == 92 && (unit[FftLayout.GenderFlags] & 0x80) != 0))
             return null;
-        int start = 50 + job.Index * 3;
+        int start = FftLayout.LearnedSkills + job.Index * 3;
         var abilities = Abilities(job.GroupId);
         var actions = new List<LearningAction>();
         ushort mask = 0;

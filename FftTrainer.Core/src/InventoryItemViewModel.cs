@@ -64,13 +64,13 @@ public sealed class InventoryItemViewModel : ObservableObject
         this.text = text ?? new();
         // Valid ids are 0–95 for poaching and 0–260 for items. Any other id throws before any
         // state is set.
-        if (id < 0 || id >= (isPoaching ? 96 : 261))
+        if (id < 0 || id >= (isPoaching ? FftLayout.PoachingCount : FftLayout.InventoryCount))
             throw new ArgumentOutOfRangeException(nameof(id));
         IsPoaching = isPoaching;
         Id = id;
         // Byte n of the table holds the count of entry n.
         Quantity = new("", isPoaching ? "Poaching" : "Inventory",
-            (isPoaching ? 0x11A7A1BUL : 0x11A7C00UL) + (ulong)id,
+            (isPoaching ? FftLayout.Poaching : FftLayout.Inventory) + (ulong)id,
             1, 0, 99, quantity, isMoney: false)
             { LabelSource = () => Localizer.F("core.item.quantityLabel", Name) };
     }

@@ -37,7 +37,7 @@ public sealed record SkillLearningPlan(
     /// Three bytes per index; Index 4 gives 62. Edits touch only the first two of these bytes, low
     /// byte first.
     /// </summary>
-    public int Offset => 50 + Index * 3;
+    public int Offset => FftLayout.LearnedSkills + Index * 3;
     public int LearnedCount => Actions.Count(action => action.Learned);
     public int AddedCount => Actions.Count - LearnedCount;
 
@@ -94,8 +94,8 @@ public sealed class SkillLearningAuthorization
 
 internal static class SkillLearningWrites
 {
-    const ulong BaseRosterOffset = 18513168;
-    const int RecordSize = 562;
+    const ulong BaseRosterOffset = FftLayout.Roster;
+    const int RecordSize = FftLayout.UnitSize;
 
     internal static bool TouchesLearned(MemoryEdit edit, FftLayout layout)
     {
@@ -109,7 +109,7 @@ internal static class SkillLearningWrites
             if (end <= roster || edit.Offset >= activeEnd) continue;
             for (int i = 0; i < layout.RosterCount; i++)
             {
-                ulong learned = roster + (uint)(i * layout.RosterStride + 50);
+                ulong learned = roster + (uint)(i * layout.RosterStride + FftLayout.LearnedSkills);
                 // Half-open overlap test of the edit's range against the 66 bytes starting at byte
                 // 50 of record i.
                 if (edit.Offset < learned + 66 && end > learned)
@@ -149,7 +149,7 @@ internal static class SkillLearningWrites
                                 // Byte 7 of this unit in each roster copy. An edit anywhere in the
                                 // batch, not only in this group, that covers it rejects the
                                 // authorization.
-                                ulong unitByte = roster + authorization.UnitOffset - BaseRosterOffset + 7;
+                                ulong unitByte = roster + authorization.UnitOffset - BaseRosterOffset + FftLayout.SecondarySkill;
                                 return edit.Width > 0 && edit.Offset <= unitByte && unitByte - edit.Offset < (uint)edit.Width;
                             })))
                         throw new IOException(Localizer.T("core.learn.invalid"));

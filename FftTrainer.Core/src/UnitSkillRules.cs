@@ -46,10 +46,10 @@ public sealed record UnitSkillRules(
     /// </summary>
     public static int Offset(SkillSlot slot) => slot switch
     {
-        SkillSlot.Secondary => 7,
-        SkillSlot.Reaction => 8,
-        SkillSlot.Support => 10,
-        SkillSlot.Movement => 12,
+        SkillSlot.Secondary => FftLayout.SecondarySkill,
+        SkillSlot.Reaction => FftLayout.ReactionSkill,
+        SkillSlot.Support => FftLayout.SupportSkill,
+        SkillSlot.Movement => FftLayout.MovementSkill,
         _ => throw new ArgumentOutOfRangeException(nameof(slot)),
     };
 }
