@@ -58,7 +58,7 @@ public sealed class BattleRewards
                     Trace.Add($"slot {unit.Slot}: 重建基线 identityChanged={previous.Identity != unit.Identity} level {previous.Data[0x29]}->{unit.Data[0x29]}");
                 baselines[unit.Slot] = next; continue;
             }
-            var hp = previous.Data[0x28] != unit.Data[0x28] || !previous.Data.AsSpan(0xF0, 40).SequenceEqual(unit.Data.AsSpan(0xF0, 40)) || !previous.Data.AsSpan(0x11E, 40).SequenceEqual(unit.Data.AsSpan(0x11E, 40));
+            var changed = previous.Data[0x28] != unit.Data[0x28] || !previous.Data.AsSpan(0xF0, 40).SequenceEqual(unit.Data.AsSpan(0xF0, 40)) || !previous.Data.AsSpan(0x11E, 40).SequenceEqual(unit.Data.AsSpan(0x11E, 40));
             var edits = new List<MemoryEdit>();
             void Set(int field, int width, uint value)
             {
@@ -71,29 +71,29 @@ public sealed class BattleRewards
             for (var job = 0; job < 20 && JpMultiplier > 1; job++)
             {
                 if (!GameData.IsJobAvailable(job, unit.Gender)) continue;
-                var jp = unit.Read(0xF0 + job * 2, 2); var mp = unit.Read(0x11E + job * 2, 2);
-                var oldJp = previous.Read(0xF0 + job * 2, 2); var oldMp = previous.Read(0x11E + job * 2, 2);
-                if (jp != oldJp || mp != oldMp) Trace.Add($"slot {unit.Slot}: job {job} JP {oldJp}->{jp} total {oldMp}->{mp} multiplier={JpMultiplier}");
+                var jp = unit.Read(0xF0 + job * 2, 2); var total = unit.Read(0x11E + job * 2, 2);
+                var oldJp = previous.Read(0xF0 + job * 2, 2); var oldTotal = previous.Read(0x11E + job * 2, 2);
+                if (jp != oldJp || total != oldTotal) Trace.Add($"slot {unit.Slot}: job {job} JP {oldJp}->{jp} total {oldTotal}->{total} multiplier={JpMultiplier}");
                 // Skip spending, where either value fell. Also skip an unchanged total unless it
                 // sits at the 9999 cap, where only current JP can still rise.
-                if (jp < oldJp || mp < oldMp || mp == oldMp && mp != 9999) continue;
-                var baseGain = Math.Max(jp - oldJp, mp - oldMp);
+                if (jp < oldJp || total < oldTotal || total == oldTotal && total != 9999) continue;
+                var baseGain = Math.Max(jp - oldJp, total - oldTotal);
                 if (baseGain == 0) continue;
                 var level = 0x0E4 + job / 2;
                 // The game already granted one share, so only gain × (multiplier − 1) is added.
                 // For example, 30 JP at 5x adds 120.
-                var (currentJp, totalJp, levels) = JobProgress.Grant(jp, mp, next.Data[level], job, checked((int)baseGain * (JpMultiplier - 1)));
+                var (currentJp, totalJp, levels) = JobProgress.Grant(jp, total, next.Data[level], job, checked((int)baseGain * (JpMultiplier - 1)));
                 Set(0xF0 + job * 2, 2, currentJp); Set(0x11E + job * 2, 2, totalJp); next.Data[level] = levels;
             }
             // Level bytes 0xE4–0xED hold two jobs each and are written once after all jobs;
             // unchanged bytes are skipped.
             for (var bank = 0; bank < 10; bank++) Set(0x0E4 + bank, 1, next.Data[0x0E4 + bank]);
-            var oldExperience = unit.Data[0x28]; const int ExperienceField = 0x28;
+            var experience = unit.Data[0x28]; const int ExperienceField = 0x28;
             // A level change is skipped because EXP does not rise steadily across it. For example,
             // EXP 40→50 at 5x becomes 90, capped at 99.
-            if (ExperienceMultiplier > 1 && unit.Data[0x29] == previous.Data[0x29] && oldExperience > previous.Data[0x28] && oldExperience < 99)
-                Set(ExperienceField, 1, (uint)Math.Min(99, oldExperience + (ExperienceMultiplier - 1) * (oldExperience - previous.Data[0x28])));
-            if (hp) Trace.Add($"slot {unit.Slot}: EXP {previous.Data[0x28]}->{unit.Data[0x28]} edits={edits.Count} [{string.Join(", ", edits.Select(e => $"+0x{e.Offset - unit.Offset:X} {e.Before}->{e.After}"))}]");
+            if (ExperienceMultiplier > 1 && unit.Data[0x29] == previous.Data[0x29] && experience > previous.Data[0x28] && experience < 99)
+                Set(ExperienceField, 1, (uint)Math.Min(99, experience + (ExperienceMultiplier - 1) * (experience - previous.Data[0x28])));
+            if (changed) Trace.Add($"slot {unit.Slot}: EXP {previous.Data[0x28]}->{unit.Data[0x28]} edits={edits.Count} [{string.Join(", ", edits.Select(e => $"+0x{e.Offset - unit.Offset:X} {e.Before}->{e.After}"))}]");
             var failed = GameSession.ApplyEdits(source, write, moduleBase, edits).FirstOrDefault(result => result.Error is not null);
             // On failure the snapshot is kept, so the same gain is retried next pass. The
             // remaining units wait until then.
