@@ -19,7 +19,7 @@ public static class JobProgress
     public static (uint Current, uint Total, byte LevelByte) Grant(uint cur, uint total, byte levelByte, int job, int n)
     {
         ArgumentOutOfRangeException.ThrowIfNegative(n);
-        if (job is < 0 or >= 22) throw new ArgumentOutOfRangeException(nameof(job));
+        if (job is < 0 or >= FftLayout.JobCount) throw new ArgumentOutOfRangeException(nameof(job));
         // uint plus int is computed as long, so large grants cannot wrap before the 9999 cap.
         var newCurrent = (uint)Math.Min(9999L, cur + n);
         var newTotal = (uint)Math.Min(9999L, total + n);
