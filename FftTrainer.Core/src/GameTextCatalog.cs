@@ -131,7 +131,7 @@ public sealed class GameTextCatalog
     /// </summary>
     public string PoachingName(int index)
     {
-        if (index < 0 || index >= 96) throw new ArgumentOutOfRangeException(nameof(index));
+        if (index < 0 || index >= FftLayout.PoachingCount) throw new ArgumentOutOfRangeException(nameof(index));
         var name = Entry("jobs", GameData.PoachingJobIds[index / 2])?.Name
             ?? Localizer.F("core.fallback.poaching", index / 2 + 1);
         return index % 2 == 1 ? name + " ★" : name;
